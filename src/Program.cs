@@ -50,13 +50,16 @@ static class Program {
 // mandam dentro do mesmo tipo. Rascunhos não contam.
 sealed class ReleaseUpdate {
     const string Repo = "lanrarel/dead-aim-pc-port-public";
-    const string Releases = "https://github.com/" + ReleaseUpdate.Repo + "/releases";
+    // RDA_GITHUB (ex.: http://127.0.0.1:8765) fica no lugar de github.com e
+    // api.github.com; sem ela, o GitHub mesmo.
+    static readonly string Host = Environment.GetEnvironmentVariable("RDA_GITHUB");
+    static readonly string Releases = (Host ?? "https://github.com") + "/" + ReleaseUpdate.Repo + "/releases";
     // Pela API do GitHub, que devolve o texto de cada release e o arquivo
     // que é o port, com tamanho e digest; o atom só entrega a página.
-    const string Api = "https://api.github.com/repos/" + ReleaseUpdate.Repo
+    static readonly string Api = (Host ?? "https://api.github.com") + "/repos/" + ReleaseUpdate.Repo
         + "/releases?per_page=30";
-    const string TagUrl = ReleaseUpdate.Releases + "/tag/";
-    const string DownloadUrl = ReleaseUpdate.Releases + "/download/";
+    static readonly string TagUrl = ReleaseUpdate.Releases + "/tag/";
+    static readonly string DownloadUrl = ReleaseUpdate.Releases + "/download/";
     // X.Y.Z, com v opcional e, se tiver, alpha/beta/rc e número.
     static readonly Regex TagPattern = new Regex(
         @"\Av?([0-9]+\.[0-9]+\.[0-9]+)(?:-(alpha|beta|rc)(?:[.-]([0-9]+))?)?\z",

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using System.Collections.Generic;
 using Xunit;
@@ -89,15 +90,24 @@ public class LauncherTests {
     }
 
     [Fact]
-    public void WindowSavesTheChosenDiscAndShowsItAtTheNextStart() {
+    public void WindowClearsTheLastUpdateShowsTheNoticeAndKeepsTheChosenDisc() {
+        Stub.Clear();
+        Stub.Release("v1.1.0", "# Faster loading\n\nIt loads faster.\n", "port.zip");
         string root = AppDomain.CurrentDomain.BaseDirectory, iso = Iso(Good);
         File.Delete(Path.Combine(root, "config", "rda.ini"));
+        Directory.CreateDirectory(Path.Combine(root, ".update", "staging"));
         using (LauncherForm form = new LauncherForm(new string[0])) {
-            form.Show(); Application.DoEvents();
-            Assert.Contains(form.Controls.Cast<Control>(), c => c.Text == "No disc image chosen.");
+            form.Show();
+            Control[] all = form.Controls.Cast<Control>().ToArray();
+            for (int i = 0; i < 150 && !all.Any(c => c.Visible && c.Text == "Faster loading\nIt loads faster."); i++) {
+                Application.DoEvents(); Thread.Sleep(100);
+            }
+            Assert.Contains(all, c => c is Button && c.Text == "Update" && c.Visible && c.Enabled);
+            Assert.False(Directory.Exists(Path.Combine(root, ".update")));
+            Assert.Contains(all, c => c.Text == "No disc image chosen.");
             form.UseDisc(iso);
             Assert.Equal(iso, Ini.Get(root, "iso"));
-            Assert.Contains(form.Controls.Cast<Control>(), c => c.Text == "Disc image: " + iso + " (volume TESTDISC)");
+            Assert.Contains(all, c => c.Text == "Disc image: " + iso + " (volume TESTDISC)");
         }
         using (LauncherForm again = new LauncherForm(new string[0]))
             Assert.Contains(again.Controls.Cast<Control>(), c => c.Text == "Disc image: " + iso);
