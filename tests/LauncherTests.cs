@@ -9,7 +9,7 @@ using Xunit;
 
 public class LauncherTests {
     // Imagem ISO 9660 mínima: descritor no setor 16, raiz no 18, o arquivo no 20.
-    internal static string Iso(string cnf, string file = "SYSTEM.CNF", string magic = "CD001", int bytes = 34 * 2048) {
+    static string Iso(string cnf, string file = "SYSTEM.CNF", string magic = "CD001", int bytes = 34 * 2048) {
         byte[] img = new byte[bytes];
         if (bytes > 21 * 2048) {
             int vd = 16 * 2048, dir = 18 * 2048;
@@ -25,7 +25,7 @@ public class LauncherTests {
         File.WriteAllBytes(path, img);
         return path;
     }
-    internal const string Good = "BOOT2 = cdrom0:\\SLUS_206.69;1\r\nVER = 1.00\r\n";
+    const string Good = "BOOT2 = cdrom0:\\SLUS_206.69;1\r\nVER = 1.00\r\n";
 
     // Main como o usuário chama, com o que ele imprime.
     internal static int Main(out string printed, params string[] args) {
