@@ -53,13 +53,13 @@ sealed class ReleaseUpdate {
     // RDA_GITHUB (ex.: http://127.0.0.1:8765) fica no lugar de github.com e
     // api.github.com; sem ela, o GitHub mesmo.
     static readonly string Host = Environment.GetEnvironmentVariable("RDA_GITHUB");
-    static readonly string Releases = (Host ?? "https://github.com") + "/" + ReleaseUpdate.Repo + "/releases";
+    static readonly string Releases = (Host ?? "https://github.com") + "/" + Repo + "/releases";
     // Pela API do GitHub, que devolve o texto de cada release e o arquivo
     // que é o port, com tamanho e digest; o atom só entrega a página.
-    static readonly string Api = (Host ?? "https://api.github.com") + "/repos/" + ReleaseUpdate.Repo
+    static readonly string Api = (Host ?? "https://api.github.com") + "/repos/" + Repo
         + "/releases?per_page=30";
-    static readonly string TagUrl = ReleaseUpdate.Releases + "/tag/";
-    static readonly string DownloadUrl = ReleaseUpdate.Releases + "/download/";
+    static readonly string TagUrl = Releases + "/tag/";
+    static readonly string DownloadUrl = Releases + "/download/";
     // X.Y.Z, com v opcional e, se tiver, alpha/beta/rc e número.
     static readonly Regex TagPattern = new Regex(
         @"\Av?([0-9]+\.[0-9]+\.[0-9]+)(?:-(alpha|beta|rc)(?:[.-]([0-9]+))?)?\z",
@@ -141,9 +141,9 @@ sealed class ReleaseUpdate {
             doc.SelectNodes("/atom:feed/atom:entry/atom:link[@rel='alternate']", ns)) {
             string href = link.GetAttribute("href");
             // Links outside the releases tag path are ignored, whatever they point to.
-            if (!href.StartsWith(ReleaseUpdate.TagUrl, StringComparison.Ordinal)) continue;
+            if (!href.StartsWith(TagUrl, StringComparison.Ordinal)) continue;
             ReleaseUpdate candidate = Parse(Uri.UnescapeDataString(
-                href.Substring(ReleaseUpdate.TagUrl.Length)));
+                href.Substring(TagUrl.Length)));
             // Só a mais nova, e mais nova que o instalado.
             if (candidate != null && candidate.IsNewerThan(newest)) newest = candidate;
         }
@@ -157,7 +157,7 @@ sealed class ReleaseUpdate {
     // A API é quem tem o que instalar: o atom não traz o arquivo.
     static ReleaseUpdate FromApi(ReleaseUpdate current) {
         string body;
-        HttpWebRequest hreq = (HttpWebRequest)WebRequest.Create(ReleaseUpdate.Api);
+        HttpWebRequest hreq = (HttpWebRequest)WebRequest.Create(Api);
         hreq.UserAgent = "dead-aim-pc-port-launcher";
         hreq.Accept = "application/vnd.github+json";
         hreq.AutomaticDecompression = DecompressionMethods.GZip
@@ -175,25 +175,25 @@ sealed class ReleaseUpdate {
         foreach (object r in rels) {
             Dictionary<string, object> rel = r as Dictionary<string, object>;
             // Drafts are skipped even when their tag is newer.
-            if (rel == null || ReleaseUpdate.Flag(rel, "draft")) continue;
+            if (rel == null || Flag(rel, "draft")) continue;
             // Tag fora do padrão não decide nada.
-            ReleaseUpdate x = ReleaseUpdate.Parse(ReleaseUpdate.Text(rel, "tag_name"));
+            ReleaseUpdate x = Parse(Text(rel, "tag_name"));
             if (x == null || !x.IsNewerThan(newest)) continue;
-            x.ReadNotes(ReleaseUpdate.Text(rel, "body"));
+            x.ReadNotes(Text(rel, "body"));
             // O que se instala é o primeiro .zip da release, baixado do
             // próprio repositório.
             object[] assets = rel.ContainsKey("assets") ? rel["assets"] as object[] : null;
             if (assets != null) foreach (object a in assets) {
                 Dictionary<string, object> asset = a as Dictionary<string, object>;
                 if (asset == null) continue;
-                string zip = ReleaseUpdate.Text(asset, "browser_download_url");
+                string zip = Text(asset, "browser_download_url");
                 // digest vem do próprio GitHub ("sha256:<64 hex>"), e o
                 // download compara antes de desempacotar qualquer coisa.
-                string digest = ReleaseUpdate.Text(asset, "digest");
+                string digest = Text(asset, "digest");
                 // Only a .zip under this repository's download path qualifies; the first match
                 // ends the search.
-                if (!ReleaseUpdate.Text(asset, "name").EndsWith(".zip", StringComparison.OrdinalIgnoreCase)
-                    || !zip.StartsWith(ReleaseUpdate.DownloadUrl, StringComparison.Ordinal)) continue;
+                if (!Text(asset, "name").EndsWith(".zip", StringComparison.OrdinalIgnoreCase)
+                    || !zip.StartsWith(DownloadUrl, StringComparison.Ordinal)) continue;
                 long size;
                 // A missing or non-numeric size skips the asset rather than the release.
                 try { size = Convert.ToInt64(asset["size"]); }
