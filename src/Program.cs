@@ -6,7 +6,6 @@ using System.Threading;
 using System.Diagnostics;
 using System.Windows.Forms;
 using System.Xml;
-using Microsoft.Win32;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using System.Runtime.InteropServices;
@@ -28,7 +27,7 @@ static class Program {
         }
         // Set before any request; .NET 4.5 does not enable TLS 1.2 by default. The offline --check
         // path above never needs it.
-        System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
         if (args.Length == 2 && args[0] == "--check-update") {
             ReleaseUpdate u = ReleaseUpdate.Check(args[1]);
             // Exit code 1 also covers no network and an unparsable installed version.
@@ -119,14 +118,14 @@ sealed class ReleaseUpdate {
 
     // Só o que de fato é mais novo que o instalado; todo o resto devolve
     // null.
-    internal static ReleaseUpdate FindNewer(string installedVersion, System.IO.Stream feed) {
+    internal static ReleaseUpdate FindNewer(string installedVersion, Stream feed) {
         ReleaseUpdate installed = Installed(installedVersion);
         if (installed == null) return null;
         // No resolver and no DTD, so the feed cannot pull in outside entities.
         XmlDocument doc = new XmlDocument { XmlResolver = null };
         // Sem DTD e com limite de tamanho.
         XmlReaderSettings ls = new XmlReaderSettings {
-            DtdProcessing = System.Xml.DtdProcessing.Prohibit,
+            DtdProcessing = DtdProcessing.Prohibit,
             MaxCharactersInDocument = 2 * 1024 * 1024
         };
         using (XmlReader reader = XmlReader.Create(feed, ls)) doc.Load(reader);
@@ -169,7 +168,7 @@ sealed class ReleaseUpdate {
         // A serialização padrão do .NET 4 recusa respostas grandes.
         object[] rels = new System.Web.Script.Serialization.JavaScriptSerializer
             { MaxJsonLength = 16 * 1024 * 1024 }.DeserializeObject(body) as object[];
-        if (rels == null) throw new System.IO.InvalidDataException("unexpected answer from GitHub");
+        if (rels == null) throw new InvalidDataException("unexpected answer from GitHub");
 
         ReleaseUpdate newest = current;
         foreach (object r in rels) {
