@@ -9,8 +9,7 @@ using System.Xml;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using System.Runtime.InteropServices;
-using ZipFile = System.IO.Compression.ZipFile;
-using ZipFileExtensions = System.IO.Compression.ZipFileExtensions;
+using System.IO.Compression;
 using System.Security.Cryptography;
 
 static class Program {
@@ -429,16 +428,16 @@ sealed class Updater {
         // The trailing separator keeps a sibling like "staging2" from passing the prefix test.
         // Entries that resolve outside the folder (via "..") are skipped without error.
         string full = Path.GetFullPath(dir) + Path.DirectorySeparatorChar;
-        using (System.IO.Compression.ZipArchive z = ZipFile.OpenRead(zip)) {
+        using (ZipArchive z = ZipFile.OpenRead(zip)) {
             int i = 0, total = Math.Max(1, z.Entries.Count);
-            foreach (System.IO.Compression.ZipArchiveEntry e in z.Entries) {
+            foreach (ZipArchiveEntry e in z.Entries) {
                 i++;
                 if (cancelled()) throw new OperationCanceledException();
                 string dest = Path.GetFullPath(Path.Combine(dir, e.FullName));
                 if (!dest.StartsWith(full, StringComparison.OrdinalIgnoreCase)) continue;
                 if (e.FullName.EndsWith("/")) { Directory.CreateDirectory(dest); continue; }
                 Directory.CreateDirectory(Path.GetDirectoryName(dest));
-                ZipFileExtensions.ExtractToFile(e, dest, true);
+                e.ExtractToFile(dest, true);
                 // Unpacking fills 0–40% and Install fills 40–100% of the same bar.
                 Pct = 40 * i / total;
             }
